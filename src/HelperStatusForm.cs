@@ -474,6 +474,9 @@ public sealed class HelperStatusForm : Form
     /// Scales a logical pixel value by the current DPI.
     private int S(int logicalPx) => (int)Math.Round(logicalPx * (DeviceDpi / 96.0));
 
+    // Mono's Windows Forms lacks Control.DeviceDpi; with AutoScaleMode.Dpi this width is the DPI.
+    private new int DeviceDpi => (int)CurrentAutoScaleDimensions.Width;
+
     /// <summary>
     /// Width is clamped between min and max logical widths, e.g. at 96 DPI a 1000 px viewport gives
     /// 760 and a 400 px viewport gives 520, which overflows into horizontal scrolling.
