@@ -68,7 +68,10 @@ public sealed class PairingManager
     private void Save(string secret)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_secretPath)));
-        File.WriteAllText(_secretPath, secret);
+        // Opened without truncating, so a file that cannot be opened keeps its old secret.
+        using var writer = new StreamWriter(new FileStream(_secretPath, FileMode.OpenOrCreate, FileAccess.Write));
+        writer.BaseStream.SetLength(0);
+        writer.Write(secret);
     }
 
     private static string NewSecret()

@@ -1,0 +1,42 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+public class HelperStatusFormTests
+{
+    private static IEnumerable<Control> All(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+    [Fact]
+    public void WindowFollowsTheServer()
+    {
+        var secretFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "secret.txt");
+        var pairing = new PairingManager(secretFile, 8765);
+        using var server = TestClient.StartServer(pairing.SecretBase64, out var port);
+        using var form = new HelperStatusForm(server, pairing);
+        form.Show();
+        var controls = All(form).ToList();
+
+        var injection = controls.OfType<CheckBox>().Single(c => c.Text == "Injection Enabled");
+        injection.Checked = true;
+        Assert.True(server.InjectionEnabled);
+        server.InjectionEnabled = false;
+
+        Assert.Equal(200, TestClient.Send(port, pairing.SecretBase64).Status);
+        form.RefreshNow();
+        var info = controls.OfType<GroupBox>().Single(g => g.Text == "Info").Controls.OfType<TextBox>().Single();
+        Assert.Contains("received: 1", info.Text);
+        Assert.False(injection.Checked);
+
+        var toggle = controls.OfType<Button>().Single(b => b.Text == "Hide QR");
+        var qrPanel = controls.OfType<PictureBox>().Single().Parent.Parent;
+        toggle.PerformClick();
+        Assert.Equal("Show QR", toggle.Text);
+        Assert.False(qrPanel.Visible);
+
+        Directory.Delete(Path.GetDirectoryName(secretFile), true);
+    }
+}
