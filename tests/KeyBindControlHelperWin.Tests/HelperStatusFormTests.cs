@@ -23,6 +23,7 @@ public class HelperStatusFormTests
         var injection = controls.OfType<CheckBox>().Single(c => c.Text == "Injection Enabled");
         injection.Checked = true;
         Assert.True(server.InjectionEnabled);
+        // Switched off on the server side, so no SendInput runs and the box must follow.
         server.InjectionEnabled = false;
 
         Assert.Equal(200, TestClient.Send(port, pairing.SecretBase64).Status);
