@@ -174,7 +174,7 @@ public sealed class HelperServer : IDisposable
             return KbcAuthError.MissingHeader;
 
         var now = DateTime.UtcNow;
-        var nowSeconds = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        var nowSeconds = new DateTimeOffset(now).ToUnixTimeSeconds();
         if (!long.TryParse(timestamp, out var seconds)
             || seconds < nowSeconds - MaxClockSkewSeconds || seconds > nowSeconds + MaxClockSkewSeconds)
             return KbcAuthError.InvalidTimestamp;
