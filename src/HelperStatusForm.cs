@@ -88,7 +88,9 @@ public sealed class HelperStatusForm : Form
 
         // Root content: 中央寄せの「読みやすい幅」の中に入れる
         _root.AutoSize = false;
-        _root.Dock = DockStyle.Top;
+        // Not docked: ApplyReadableWidthLayout sets Width and Left, so the scroll host can scroll.
+        _root.Dock = DockStyle.None;
+        _root.Top = _scroll.Padding.Top;
         _root.ColumnCount = 1; // 幅は後でコードで調整してもOKだが、まずは中央に固定幅で置く
         _root.RowCount = 5;
         _root.Margin = new Padding(0);
@@ -334,11 +336,10 @@ public sealed class HelperStatusForm : Form
             LayoutQrSquare();
         };
 
-        // Duplicates OnFormClosing but ignores AllowClose, so a user close is cancelled even when
-        // AllowClose is true.
+        // Duplicates OnFormClosing: a user close only hides the form unless AllowClose is set.
         FormClosing += (_, e) =>
         {
-            if (e.CloseReason == CloseReason.UserClosing)
+            if (!AllowClose && e.CloseReason == CloseReason.UserClosing)
             {
                 e.Cancel = true;
                 Hide();

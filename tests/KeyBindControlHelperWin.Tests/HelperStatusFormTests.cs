@@ -40,4 +40,37 @@ public class HelperStatusFormTests
 
         Directory.Delete(Path.GetDirectoryName(secretFile), true);
     }
+
+    [Fact]
+    public void UserCloseHidesAndAllowCloseCloses()
+    {
+        using var server = new HelperServer(8765, TestClient.NewSecret());
+        var form = new HelperStatusForm(server, new PairingManager(Path.GetTempFileName(), 8765));
+        form.Show();
+        form.Close();
+        Assert.False(form.Visible);
+        Assert.False(form.IsDisposed);
+
+        form.AllowClose = true;
+        form.Close();
+        Assert.True(form.IsDisposed);
+    }
+
+    [Fact]
+    public void ContentKeepsAReadableWidth()
+    {
+        using var server = new HelperServer(8765, TestClient.NewSecret());
+        using var form = new HelperStatusForm(server, new PairingManager(Path.GetTempFileName(), 8765));
+        form.Show();
+        var scroll = (ScrollableControl)form.Controls[0];
+        var root = scroll.Controls[0];
+
+        form.Width = 1400;
+        Assert.True(root.Width < scroll.ClientSize.Width - scroll.Padding.Horizontal);
+        Assert.InRange(root.Left - (scroll.ClientSize.Width - root.Right), -1, 1);
+
+        form.Width = form.MinimumSize.Width;
+        Assert.True(root.Right > scroll.ClientSize.Width);
+        Assert.True(scroll.HorizontalScroll.Visible);
+    }
 }
