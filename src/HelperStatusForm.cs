@@ -379,8 +379,7 @@ public sealed class HelperStatusForm : Form
         // on every server update.
         if (_qrVisible)
         {
-            var payloadJson = _pairing.BuildPayloadJson();
-            UpdateQr(payloadJson);
+            UpdateQr(_pairing.BuildPayloadJson());
         }
 
         var payload = _pairing.BuildPayload();
@@ -495,8 +494,7 @@ public sealed class HelperStatusForm : Form
         _root.Width = target;
 
         // Center horizontally within the scroll viewport
-        int left = _scroll.Padding.Left + Math.Max(0, (viewport - target) / 2);
-        _root.Left = left;
+        _root.Left = _scroll.Padding.Left + Math.Max(0, (viewport - target) / 2);
 
         // Wrap description to the readable root width
         _desc.MaximumSize = new Size(target, 0);
